@@ -1,0 +1,10 @@
+namespace telmeren.Hardware.DAQ
+{
+    /// <summary>
+    /// Kind of data-acquisition port.
+    /// </summary>
+    public enum PortType
+    {
+        Digital, Analog
+    }
+}
