@@ -371,7 +371,7 @@ public Emant( System.ComponentModel.IContainer container) : this()
 		/// <returns>True if connected</returns>
 		private bool isConnected()
 		{
-			return false;
+			return portOpen;
 		}
 
 		/// <summary>

@@ -119,7 +119,7 @@ namespace telmeren.Hardware.DAQ
 				LJUD.ePut(m_Handle,LJUD.IO.PIN_CONFIGURATION_RESET,0,0,0);
 
 				// Set the channels default
-				ConfigChannels("FFFFFFFFFFFFFFFF");
+				ConfigChannels("1111111111111111");
 			}
 			catch(LabJack.LabJackUD.LabJackUDException error)
 			{
@@ -440,7 +440,7 @@ namespace telmeren.Hardware.DAQ
 
 			string str = string.Empty;
 			for( int i = 0; i < 16; i++ )
-				str += "0";
+				str += ch[15-i] == PortType.Analog ? "1" : "0";
 
 			LJUD.ePut(m_Handle,LJUD.IO.PUT_ANALOG_ENABLE_PORT,0,Convert.ToInt32(str,2),16);
 

@@ -79,13 +79,12 @@ namespace telmeren.Hardware.Serial
                         if (cname.Contains("COM"))
                         {
                             // A name like "USB-SERIAL CH340 (COM7)" gives " (COM7)"; the digits
-                            // run from index 5 to the ')', so Substring(4, ...) starts on 'M' and
-                            // Byte.Parse fails unless the format differs.
+                            // run from index 5 to the ')'.
                             int ndx = cname.IndexOf(" (COM");
                             string CommPort = cname.Substring(ndx);
 
                             int ndx2 = CommPort.IndexOf(')');
-                            Sweator d = new Sweator(Byte.Parse(CommPort.Substring(4, ndx2 - 4))) { Description = desc };
+                            Sweator d = new Sweator(Byte.Parse(CommPort.Substring(5, ndx2 - 5))) { Description = desc };
 
                             // Contains uses Equals, so a second entry on the same COM number is
                             // skipped.

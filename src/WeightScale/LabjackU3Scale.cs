@@ -133,7 +133,7 @@ namespace telmeren.Hardware.WeightScale {
 
 
         public override string ToString() {
-            return "LabjackU3Scale, serial#: " + Daq.SerialNumber.ToString() + ", Channel: ";
+            return "LabjackU3Scale, serial#: " + Daq.SerialNumber.ToString() + ", Channel: " + _channel.ToString();
         }
 
 
