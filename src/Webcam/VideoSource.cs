@@ -150,6 +150,8 @@ namespace telmeren.Hardware.Webcam
 				_videoCapabilities = _device.VideoCapabilities;
 				_snapshotCapabilities = _device.SnapshotCapabilities;
 			}
+			else
+				_device = null;
 		}
 
 		/// <summary>
@@ -255,7 +257,7 @@ namespace telmeren.Hardware.Webcam
 			get
 			{
 				// Each access returns a new object.
-				return new CameraSettings(this);
+				return new CameraSettings(Device);
 			}
 		}
 
@@ -267,7 +269,7 @@ namespace telmeren.Hardware.Webcam
 		{
 			get
 			{
-				return new VideoProcessingSettings(this);
+				return new VideoProcessingSettings(Device);
 			}
 		}
 

@@ -76,9 +76,9 @@ namespace telmeren.Hardware.Webcam.Forms
 
                 var flags = CameraControlFlags.Manual;
                 if (
-                    vdevice.GetCameraPropertyRange(prop, ref min,
-                        ref max, ref delta, ref value,
-                        ref flags))
+                    vdevice.GetCameraPropertyRange(prop, out min,
+                        out max, out delta, out value,
+                        out flags))
                 {
 
                     // The range call also fills value and flags, and the control starts from them.
@@ -89,7 +89,7 @@ namespace telmeren.Hardware.Webcam.Forms
                     // Rows start 35 px down, below the Value/Auto header, and are spaced by row
                     // height plus 3. With 30 px rows the tops are 35, 68 and 101.
                     ctrl.Location = new Point(3, (ctrl.Height + 3)*iTop++ + 35);
-                    vdevice.GetCameraProperty(prop, ref value, ref flags);
+                    vdevice.GetCameraProperty(prop, out value, out flags);
                     ctrl.ChangeControlValue(value);
                     ctrl.ChangeControlMode((flags & CameraControlFlags.Auto) != 0);
                     ctrl.AddControlValueChangedCallback(this.DeviceProperties_CameraPropertyControlValueChanged);
@@ -119,15 +119,15 @@ namespace telmeren.Hardware.Webcam.Forms
 
                 var flags = VideoProcAmpFlags.Manual;
                 if (
-                    vdevice.GetVideoPropertyRange(prop, ref min,
-                        ref max, ref delta, ref value,
-                        ref flags))
+                    vdevice.GetVideoPropertyRange(prop, out min,
+                        out max, out delta, out value,
+                        out flags))
                 {
 
                     ctrl = new VideoProcAmpPropertyControl(prop, new Range(min, max, delta, value));
                     ctrl.ChangeControlMode((flags & VideoProcAmpFlags.Auto) != 0);
                     ctrl.Location = new Point(3, (ctrl.Height + 3)*iTop++ + 35);
-                    vdevice.GetVideoProperty(prop, ref value, ref flags);
+                    vdevice.GetVideoProperty(prop, out value, out flags);
                     ctrl.ChangeControlValue(value);
                     ctrl.ChangeControlMode((flags & VideoProcAmpFlags.Auto) != 0);
                     ctrl.AddControlValueChangedCallback(DeviceProperties_VideoProcAmpPropertyControlValueChanged);
@@ -152,7 +152,7 @@ namespace telmeren.Hardware.Webcam.Forms
         {
             int value = 0;
             var flags = VideoProcAmpFlags.Manual;
-            vdevice.GetVideoProperty(property, ref value, ref flags);
+            vdevice.GetVideoProperty(property, out value, out flags);
             control.ChangeControlValue(value);
         }
 
@@ -179,7 +179,7 @@ namespace telmeren.Hardware.Webcam.Forms
         {
             int value = 0;
             var flags = CameraControlFlags.Manual;
-            vdevice.GetCameraProperty(property, ref value, ref flags);
+            vdevice.GetCameraProperty(property, out value, out flags);
             control.ChangeControlValue(value);
         }
 
