@@ -49,7 +49,7 @@ namespace telmeren.Hardware.Serial
                             // the closing quote bounds the digits, giving 7.
                             int startIndex = antecedent.IndexOf ("\"COM");
                             string comPart = antecedent.Substring (startIndex);
-                            int endIndex = comPart.IndexOf ("\"");
+                            int endIndex = comPart.IndexOf ("\"", 1);
                             // byte.Parse throws above 255 or on non-digits; that exception is not
                             // caught here and leaves ListDevices.
                             var a = new Arduino (byte.Parse (comPart.Substring (4, endIndex - 4)), 9600)

@@ -410,6 +410,10 @@ namespace telmeren.Hardware.Serial
             return Port == other.Port;
         }
 
+        public override bool Equals(object obj) => obj is SerialDevice other && Equals(other);
+
+        public override int GetHashCode() => Port;
+
 
         /// <summary>
         /// Enumerates all devices of a given type that are attached to this PC
