@@ -48,7 +48,7 @@ namespace telmeren.Hardware.Arduino
             string FullPortName;
             List<Device> Result = new List<Device>();
             byte Port;
-            ManagementObjectSearcher Searcher = new ManagementObjectSearcher("SELECT * FROM Win32_PnPEntity", "SELECT * FROM Win32_USBHub");
+            ManagementObjectSearcher Searcher = new ManagementObjectSearcher("root\\CIMV2", "SELECT * FROM Win32_PnPEntity");
             try
             {
                 foreach (ManagementBaseObject MObject in Searcher.Get())

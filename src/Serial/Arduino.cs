@@ -25,7 +25,7 @@ namespace telmeren.Hardware.Serial
             List<Arduino> arduinos = new List<Arduino>();
             string currentDescription;
 
-            ManagementObjectSearcher mmSearch = new ManagementObjectSearcher ("SELECT * FROM Win32_PnPEntity WHERE ConfigManagerErrorCode = 0", "SELECT * FROM Win32_USBControllerDevice");
+            ManagementObjectSearcher mmSearch = new ManagementObjectSearcher ("root\\cimv2", "SELECT * FROM Win32_PnPEntity WHERE ConfigManagerErrorCode = 0");
 
             try
             {
@@ -40,9 +40,9 @@ namespace telmeren.Hardware.Serial
                     if (currentDescription.Contains ("ARDUINO") | currentDescription.Contains ("FTDI") | currentDescription.Contains ("MICRO") | currentDescription.Contains ("CH340") | currentDescription.Contains ("USB SERIAL"))
                     {
                         string antecedent = manObj["Antecedent"] != null ? manObj["Antecedent"].ToString ().ToUpper () : string.Empty;
-                        // Only entries whose Antecedent mentions COM yield a port; others are
-                        // dropped even when the description matches.
-                        if (antecedent.Contains ("COM"))
+                        // Only entries whose Antecedent names a quoted COM port yield a port;
+                        // others are dropped even when the description matches.
+                        if (antecedent.Contains ("\"COM"))
                         {
                             // For an antecedent containing "COM7" in quotes, comPart starts at the
                             // opening quote, skipping four characters drops the quote and COM, and

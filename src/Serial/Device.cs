@@ -42,7 +42,7 @@ namespace telmeren.Hardware.Serial
             // This code will be difficult to maintain because I hardcoded the identiers
             // It is vendor specific, I found the idientifiers by plugging in devices and checking against what showed up on windows; FTDI (dev connectors) moco (micro) CH340 (the 3-pin molex ones)
 
-            System.Management.ManagementObjectSearcher mmSearch = new System.Management.ManagementObjectSearcher ("SELECT * FROM Win32_PnPEntity WHERE ConfigManagerErrorCode = 0", "SELECT * FROM Win32_USBControllerDevice");
+            System.Management.ManagementObjectSearcher mmSearch = new System.Management.ManagementObjectSearcher ("root\\cimv2", "SELECT * FROM Win32_PnPEntity WHERE ConfigManagerErrorCode = 0");
 
             try
             {
@@ -50,7 +50,7 @@ namespace telmeren.Hardware.Serial
                 {
                     // The port number is read from the description text itself, which Windows
                     // shows as a name followed by the port in brackets.
-                    currentDescription = ((System.Management.ManagementObject)manObj)["Description"].ToString ().ToUpper ();
+                    currentDescription = (((System.Management.ManagementObject)manObj)["Description"] ?? string.Empty).ToString ().ToUpper ();
 
                     if (currentDescription.Contains ("ARDUINO") | currentDescription.Contains ("FTDI") | currentDescription.Contains ("CH340") | currentDescription.Contains ("MICRO"))
                     {
@@ -91,13 +91,13 @@ namespace telmeren.Hardware.Serial
             List<Device> Devices = new List<Device>();
             byte Port;
 
-            System.Management.ManagementObjectSearcher mmSearch = new System.Management.ManagementObjectSearcher("SELECT * FROM Win32_PnPEntity WHERE ConfigManagerErrorCode = 0", "SELECT * FROM Win32_USBControllerDevice");
+            System.Management.ManagementObjectSearcher mmSearch = new System.Management.ManagementObjectSearcher("root\\cimv2", "SELECT * FROM Win32_PnPEntity WHERE ConfigManagerErrorCode = 0");
 
             try
             {
                 foreach (System.Management.ManagementBaseObject manObj in mmSearch.Get())
                 {
-                    currentDescription = ((System.Management.ManagementObject)manObj)["Description"].ToString ().ToUpper ();
+                    currentDescription = (((System.Management.ManagementObject)manObj)["Description"] ?? string.Empty).ToString ().ToUpper ();
 
                     // Only CP210x bridge chips are treated as ESP32 boards; the literal is
                     // upper-cased to match the upper-cased description.

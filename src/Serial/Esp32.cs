@@ -28,7 +28,7 @@ public class Esp32(byte Port, int BaudRate = 115200) : SerialDevice(Port, BaudRa
                 if (!description.Contains("CP210X") && !description.Contains("SILICON")) continue;
                 var name = queryObj["Name"]?.ToString().ToUpper() ?? string.Empty;
 
-                if (!name.Contains("COM")) continue;
+                if (!name.Contains("(COM")) continue;
                 // The port number is cut from the "(COMn)" suffix of the name, e.g. "SILICON LABS
                 // CP210X (COM7)" gives "7" and port 7.
                 var length = name.IndexOf("(COM");

@@ -26,7 +26,7 @@ public class Esp8266(byte Port, int BaudRate = 115200) : SerialDevice(Port, Baud
                 if (!description.Contains("CP210X") && !description.Contains("SILICON")) continue;
                 var name = queryObj["Name"]?.ToString().ToUpper() ?? string.Empty;
 
-                if (!name.Contains("COM")) continue;
+                if (!name.Contains("(COM")) continue;
                 // "(COM12)" yields "12"; a port above 255 makes byte.Parse throw.
                 var length = name.IndexOf("(COM");
                 var text = name[length..];

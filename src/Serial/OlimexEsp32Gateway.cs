@@ -30,7 +30,7 @@ public class OlimexEsp32Gateway(byte Port, int BaudRate = 115200) : SerialDevice
                 if (!description.Contains("CH340")) continue;
                 var name = queryObj["Name"]?.ToString().ToUpper() ?? string.Empty;
 
-                if (!name.Contains("COM")) continue;
+                if (!name.Contains("(COM")) continue;
                 // "USB-SERIAL CH340 (COM5)" gives port 5; byte.Parse throws above 255.
                 var length = name.IndexOf("(COM");
                 var text = name[length..];

@@ -52,7 +52,7 @@ namespace telmeren.Hardware.Serial
         {
             // get all USB devices
             
-            ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT * FROM Win32_SerialPort", "SELECT * FROM Win32_USBHub");            
+            ManagementObjectSearcher searcher = new ManagementObjectSearcher("root\\cimv2", "SELECT * FROM Win32_SerialPort");
             List<Sweator> devices = new List<Sweator>();
 
             try
@@ -76,7 +76,7 @@ namespace telmeren.Hardware.Serial
                         // relying on human-readable string information.  But, we'll do our best to keep things separated to
                         // make it a safer process
                         
-                        if (cname.Contains("COM"))
+                        if (cname.Contains(" (COM"))
                         {
                             // A name like "USB-SERIAL CH340 (COM7)" gives " (COM7)"; the digits
                             // run from index 5 to the ')'.

@@ -1,7 +1,9 @@
 // Stand-in for System.Management (Windows' WMI), which this machine lacks: only the members src/ calls.
 // The machine's Plug and Play entities are the list ManagementObjectSearcher.Entities, each a set of named
-// property values, filled by a test or example. Every query answers with all of them, whatever its scope,
-// class or condition: the scans filter for themselves. A property an entity lacks reads as null.
+// property values, its WMI class under "__CLASS", filled by a test or example. As WMI does, Get throws
+// ManagementException unless the scope is a namespace path (root\cimv2) and the query names a class after
+// FROM, and answers with the entities of that class. A condition after WHERE is not applied: the scans
+// filter for themselves. A property an entity lacks reads as null.
 using System.Collections;
 using System.Collections.Generic;
 
@@ -11,14 +13,23 @@ namespace System.Management
     {
         public static readonly List<Dictionary<string, object>> Entities = new List<Dictionary<string, object>>();
 
-        public ManagementObjectSearcher(string scopeOrQuery, string query)
+        private readonly string scope;
+        private readonly string[] query;
+
+        public ManagementObjectSearcher(string scope, string queryString)
         {
+            this.scope = scope;
+            query = queryString.Split(' ', StringSplitOptions.RemoveEmptyEntries);
         }
 
         public ManagementObjectCollection Get()
         {
+            int from = Array.FindIndex(query, word => word.Equals("FROM", StringComparison.OrdinalIgnoreCase));
+            if (!(scope.StartsWith("root", StringComparison.OrdinalIgnoreCase) || scope.StartsWith(@"\\")) || from < 0 || from + 1 == query.Length)
+                throw new ManagementException();
             lock (Entities)
-                return new ManagementObjectCollection(Entities.ConvertAll(e => new ManagementObject(e)));
+                return new ManagementObjectCollection(Entities.FindAll(e => e.TryGetValue("__CLASS", out var c) && query[from + 1].Equals(c as string, StringComparison.OrdinalIgnoreCase))
+                    .ConvertAll(e => new ManagementObject(e)));
         }
     }
 

@@ -11,12 +11,16 @@ namespace telmeren.Hardware.Tests
     {
         public ScanTests()
         {
-            Entity(("Caption", "Arduino Uno (COM3)"), ("Description", "Arduino Uno (COM3)"), ("Antecedent", "\\\\PC\\root:Win32_SerialPort.DeviceID=\"COM3\""));
-            Entity(("Caption", "USB-SERIAL CH340 (COM7)"), ("Description", "USB-SERIAL CH340"), ("Name", "USB-SERIAL CH340 (COM7)"), ("PNPDeviceID", "USB\\VID_1A86+SWEAT42\\0000"));
-            Entity(("Caption", "USB-SERIAL CH340 (COM7)"), ("Description", "USB-SERIAL CH340"), ("Name", "USB-SERIAL CH340 (COM7)"));
-            Entity(("Caption", "Silicon Labs CP210x USB to UART Bridge (COM5)"), ("Description", "Silicon Labs CP210x USB to UART Bridge (COM5)"), ("Name", "Silicon Labs CP210x USB to UART Bridge (COM5)"));
-            Entity(("Caption", "USB Serial Port"), ("Description", "FTDI USB Serial Port"));
-            Entity(("Caption", "HID Keyboard Device"));
+            Entity("Win32_PnPEntity", ("Caption", "Arduino Uno (COM3)"), ("Description", "Arduino Uno (COM3)"), ("Antecedent", "\\\\PC\\root:Win32_SerialPort.DeviceID=\"COM3\""));
+            Entity("Win32_SerialPort", ("Description", "USB-SERIAL CH340"), ("Name", "USB-SERIAL CH340 (COM7)"), ("PNPDeviceID", "USB\\VID_1A86+SWEAT42\\0000"));
+            Entity("Win32_SerialPort", ("Description", "USB-SERIAL CH340"), ("Name", "USB-SERIAL CH340 (COM7)"));
+            Entity("Win32_PnPEntity", ("Caption", "USB-SERIAL CH340 (COM7)"), ("Description", "USB-SERIAL CH340"), ("Name", "USB-SERIAL CH340 (COM7)"));
+            Entity("Win32_PnPEntity", ("Caption", "USB-SERIAL CH340 (COM7)"), ("Description", "USB-SERIAL CH340"), ("Name", "USB-SERIAL CH340 (COM7)"));
+            Entity("Win32_PnPEntity", ("Caption", "Silicon Labs CP210x USB to UART Bridge (COM5)"), ("Description", "Silicon Labs CP210x USB to UART Bridge (COM5)"), ("Name", "Silicon Labs CP210x USB to UART Bridge (COM5)"));
+            Entity("Win32_PnPEntity", ("Caption", "USB Serial Port"), ("Description", "FTDI USB Serial Port"));
+            Entity("Win32_PnPEntity", ("Caption", "HID Keyboard Device"));
+            Entity("Win32_PnPEntity", ("Caption", "Silicon Labs CP210x for COM ports"), ("Description", "Silicon Labs CP210x for COM ports"), ("Name", "Silicon Labs CP210x for COM ports"));
+            Entity("Win32_USBHub", ("Caption", "Arduino hub (COM4)"), ("Description", "Arduino hub (COM4)"), ("Name", "USB-SERIAL CH340 (COM4)"));
         }
 
         public void Dispose()
@@ -24,9 +28,9 @@ namespace telmeren.Hardware.Tests
             ManagementObjectSearcher.Entities.Clear();
         }
 
-        private static void Entity(params (string name, object value)[] properties)
+        private static void Entity(string wmiClass, params (string name, object value)[] properties)
         {
-            ManagementObjectSearcher.Entities.Add(properties.ToDictionary(p => p.name, p => p.value));
+            ManagementObjectSearcher.Entities.Add(properties.Append(("__CLASS", wmiClass)).ToDictionary(p => p.name, p => p.value));
         }
 
         private static IEnumerable<string> Ports(IEnumerable<SerialDevice> devices) => devices.Select(d => d.Port + " " + d.Description);
