@@ -102,7 +102,7 @@ namespace telmeren.Hardware
         {
             string caption;
             List<CommPort> ports = new List<CommPort>();
-            ManagementObjectSearcher searcher = new ManagementObjectSearcher("Select * From Win32_PnPEntity", "Caption LIKE '%(COM%'");
+            ManagementObjectSearcher searcher = new ManagementObjectSearcher("root\\cimv2", "Select * From Win32_PnPEntity WHERE Caption LIKE '%(COM%'");
             try
             {
                 foreach (var item in searcher.Get())
@@ -132,7 +132,9 @@ namespace telmeren.Hardware
 
         public void Dispose()
         {
-            // Unsubscribe first so no further lines are forwarded while the loops wind down.
+            // The timer goes first so it queues no more requests, then the handler, so no further
+            // lines are forwarded while the loops wind down.
+            timer.Dispose();
             serialInterface.MessageReceived -= this.OnSerialMessageReceived;
             serialInterface.Close(); 
         }

@@ -85,15 +85,15 @@ namespace telmeren.Hardware.Arduino
 			}
 
 			// Setup threads
-			// close first
+			// close first: both loops end once isListening is false
 			if (thread_Listen != null)
 			{
-				thread_Listen.Abort();
 				isListening = false;
+				thread_Listen.Join(3000);
 			}
 			if (thread_Send != null)
 			{
-				thread_Send.Abort();
+				thread_Send.Join(3000);
 			}
 
 			// start thread
@@ -133,6 +133,8 @@ namespace telmeren.Hardware.Arduino
 				thread_Listen.Join(3000);
 				thread_Send.Join(3000);
 			}
+			serialPort.Close();
+			Status = StatusFlags.Closed;
 		}
 		#endregion
 		#region Data processing
@@ -165,6 +167,10 @@ namespace telmeren.Hardware.Arduino
 				{
 
 				}
+				catch (System.IO.IOException) // the board was unplugged
+				{
+					isListening = false;
+				}
 				// Runs after every read attempt, including timeouts, and delivers at most one
 				// queued line per pass, so MessageReceived is raised on the listen thread.
 				ProcessIncommingMessage();
@@ -186,12 +192,15 @@ namespace telmeren.Hardware.Arduino
 			{
 				if(messageOut.Count > 0)
 				{
-					Message msg = messageOut.Dequeue();
+					// A closed port ends the send thread; the message stays queued for the next Open.
 					if(!serialPort.IsOpen)
 					{
 						logger.Warn("Serial port is closed");
-						throw new Exception("Serial port is not open");
+						break;
 					}
+					Message msg;
+					lock (messageOut)
+						msg = messageOut.Dequeue();
 					byte[] encodedmsg = msg.ToArray();
 					serialPort.Write(encodedmsg, 0, encodedmsg.Length);
 					// After each write the send loop waits 800 ms, plus the 200 ms poll, so
@@ -206,7 +215,8 @@ namespace telmeren.Hardware.Arduino
 	
 		public void SendMessage(Message msg)
 		{
-			messageOut.Enqueue(msg);
+			lock (messageOut)
+				messageOut.Enqueue(msg);
 		}
 	}
 }

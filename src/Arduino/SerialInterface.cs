@@ -105,13 +105,13 @@ namespace telmeren.Hardware.Arduino
             // Stop threads from an earlier Open so only one reader and one writer run.
             if (readThread != null)
             {
-                readThread.Abort();
                 running = false;
+                readThread.Join(3000);
             }
 
             if (writeThread != null)
             {
-                writeThread.Abort();
+                writeThread.Join(3000);
             }
 
             readThread = new Thread(ReadFromPort);
@@ -143,7 +143,7 @@ namespace telmeren.Hardware.Arduino
         }
 
         /// <summary>
-        /// Only stops the two loops and waits up to 3 s for each thread.
+        /// Stops the two loops, waits up to 3 s for each thread, then closes the port.
         /// </summary>
         public void Close()
         {
@@ -153,6 +153,8 @@ namespace telmeren.Hardware.Arduino
                 readThread.Join(3000);
                 writeThread.Join(3000);
             }
+            serialPort.Close();
+            SetStatus(StatusFlags.Closed);
         }
 
         private void ReadFromPort()
@@ -215,12 +217,16 @@ namespace telmeren.Hardware.Arduino
             {
                 if (outgoingMessages.Count > 0)
                 {
-                    Message msg = outgoingMessages.Dequeue();
+                    // A closed port ends the write thread; the message stays queued for the next Open.
                     if (!serialPort.IsOpen)
                     {
                         Logger.Warn(Constants.qu);
-                        throw new Exception(Constants.qy);
+                        break;
                     }
+
+                    Message msg;
+                    lock (outgoingMessages)
+                        msg = outgoingMessages.Dequeue();
 
                     var commandBytes = msg.ToArray();
                     serialPort.Write(commandBytes, 0, commandBytes.Length);
@@ -237,7 +243,8 @@ namespace telmeren.Hardware.Arduino
         /// </summary>
         public void SendMessage(Message msg)
         {
-            outgoingMessages.Enqueue(msg);
+            lock (outgoingMessages)
+                outgoingMessages.Enqueue(msg);
         }
     }
 }

@@ -180,8 +180,10 @@ namespace telmeren.Hardware.Serial
 
             // SHUT DOWN IF ALREADY OPEN
 
+            // Threads blocked in a read or asleep are alive too. After Close they are cancelled
+            // already, and ReceiveThreadActive is false.
             if (ReadThread != null)
-                if (ReadThread.ThreadState == ThreadState.Running)
+                if (ReadThread.IsAlive && ReceiveThreadActive)
                 {
                     // The old threads share this token, so cancelling it stops both loops; the
                     // source is replaced just below, so later cancels reach only the new threads.
@@ -190,7 +192,7 @@ namespace telmeren.Hardware.Serial
                 }
 
             if (WriteThread != null)
-                if (WriteThread.ThreadState == ThreadState.Running)
+                if (WriteThread.IsAlive && ReceiveThreadActive)
                     _cancellation.Cancel();
 
             // SET UP COMM THREADS
@@ -354,15 +356,17 @@ namespace telmeren.Hardware.Serial
 
                 if (TX.Count > 0)
                 {
-                    Message msg = TX.Dequeue();
-
-                    // The message is already dequeued, so it is lost when this throws, and the
-                    // exception ends the send thread.
+                    // A closed port ends the send thread and leaves the message queued for the
+                    // next Open.
                     if (!serialPort.IsOpen)
                     {
                         logger.Warn("Attempted TX while serial port isn't open");
-                        throw new Exception("Attempted TX while serial port isn't open");
+                        break;
                     }
+
+                    Message msg;
+                    lock (TX)
+                        msg = TX.Dequeue();
 
                     // Send data to canister
 
@@ -393,7 +397,8 @@ namespace telmeren.Hardware.Serial
         }
         public void SendMessage(Message msg)
         {
-            TX.Enqueue(msg);
+            lock (TX)
+                TX.Enqueue(msg);
         }
 
         #endregion

@@ -45,6 +45,12 @@ namespace telmeren.Hardware.Tests
             Assert.True(initialized.Wait(5000));
             port.Close();
             Assert.DoesNotContain("ready", lines);
+            Thread.Sleep(200);
+            Assert.False(board.HostOpen);
+            port.Open();
+            port.SendMessage(new Arduino.Message(Encoding.ASCII.GetBytes("AGAIN\n")));
+            Assert.True(WaitFor(lines, "AGAIN"));
+            port.Close();
         }
 
         [Fact]
@@ -67,11 +73,16 @@ namespace telmeren.Hardware.Tests
             device.Open();
             Assert.True(initialized.Wait(5000));
             Assert.Equal(SerialDevice.StatusFlags.Open, device.Status);
+            device.Open();
+            Thread.Sleep(700);
             device.Send("STATUS");
             Assert.True(WaitFor(lines, "STATUS"));
             device.SendCommand((byte)'A');
             device.SendMessage(new Message(Encoding.ASCII.GetBytes("GO\n")));
+            Assert.True(WaitFor(lines, "A"));
+            var clock = Stopwatch.StartNew();
             Assert.True(WaitFor(lines, "GO"));
+            Assert.True(clock.ElapsedMilliseconds >= 500);
             Assert.Equal(new[] { "STATUS", "A", "GO" }, board.Received);
 
             device.Reset();
