@@ -97,10 +97,8 @@ public sealed class Esp32Tool : IDisposable {
         // The port is stored in the Port property so that later reads show the last port used.
         Port = (string)port;
 
-        // Raising OnEspToolOutput with no subscriber throws a NullReferenceException, so a handler
-        // must be attached before flashing.
         if (!ExecutableExists()) {
-            OnEspToolOutput("No such file");
+            OnEspToolOutput?.Invoke("No such file");
             return;
         }
 
@@ -111,7 +109,7 @@ public sealed class Esp32Tool : IDisposable {
                 ArgumentList = {
                     "--chip=esp32", $"--port={Port}", "--baud=115200", "--before", "default_reset", "--after", "hard_reset",
                     "write_flash", "-z", "--flash_mode", "dio", "--flash_freq", "40m", "--flash_size", "4MB",
-                    "0x1000", $"{bootLoader}", "0x8000", $"{bootLoaderBin}", "0xe000", $"{binfile}", "0x10000", $"{binPartitionFile}"
+                    "0x1000", $"{bootLoaderBin}", "0x8000", $"{binPartitionFile}", "0xe000", $"{bootLoader}", "0x10000", $"{binfile}"
                 },
                 UseShellExecute = false,
                 CreateNoWindow = true,
@@ -123,15 +121,15 @@ public sealed class Esp32Tool : IDisposable {
         };
 
         // At the end of a stream args.Data is null, so handlers receive a final null message.
-        flashProcess.OutputDataReceived += (sender, args) => OnEspToolOutput(args.Data);
-        flashProcess.ErrorDataReceived += (sender, args) => OnEspToolOutput(args.Data);
+        flashProcess.OutputDataReceived += (sender, args) => OnEspToolOutput?.Invoke(args.Data);
+        flashProcess.ErrorDataReceived += (sender, args) => OnEspToolOutput?.Invoke(args.Data);
         // The Exited event fires only because EnableRaisingEvents is true, and it arrives on a
         // thread-pool thread.
-        flashProcess.Exited += (sender, args) => OnEspToolExited(flashProcess.ExitCode);
+        flashProcess.Exited += (sender, args) => OnEspToolExited?.Invoke(flashProcess.ExitCode);
 
         // The echoed command line joins arguments with single spaces and adds no quoting, so it
         // can differ from what the process actually receives.
-        OnEspToolOutput($"{flashProcess.StartInfo.FileName} {string.Join(" ", flashProcess.StartInfo.ArgumentList)}");
+        OnEspToolOutput?.Invoke($"{flashProcess.StartInfo.FileName} {string.Join(" ", flashProcess.StartInfo.ArgumentList)}");
 
         try {
             // The reads must begin after Start; both streams are drained at the same time so
@@ -140,9 +138,9 @@ public sealed class Esp32Tool : IDisposable {
             flashProcess.BeginOutputReadLine();
             flashProcess.BeginErrorReadLine();
         } catch (Exception ex) {
-            OnEspToolOutput(ex.Message);
+            OnEspToolOutput?.Invoke(ex.Message);
             // -1 reports a launch failure through the same callback used for a real exit code.
-            OnEspToolExited(-1);
+            OnEspToolExited?.Invoke(-1);
         }
     }
 

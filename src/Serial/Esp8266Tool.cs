@@ -78,9 +78,8 @@ public sealed class Esp8266Tool : IDisposable {
     private void Flash(object port, object binfile) {
         Port = (string)port;
 
-        // OnEspToolOutput needs a subscriber; raising it with none throws.
         if (!ExecutableExists()) {
-            OnEspToolOutput("No such file");
+            OnEspToolOutput?.Invoke("No such file");
             return;
         }
 
@@ -97,13 +96,13 @@ public sealed class Esp8266Tool : IDisposable {
         };
 
         // A null Data value marks the end of each stream.
-        flashProcess.OutputDataReceived += (sender, args) => OnEspToolOutput(args.Data);
-        flashProcess.ErrorDataReceived += (sender, args) => OnEspToolOutput(args.Data);
+        flashProcess.OutputDataReceived += (sender, args) => OnEspToolOutput?.Invoke(args.Data);
+        flashProcess.ErrorDataReceived += (sender, args) => OnEspToolOutput?.Invoke(args.Data);
         // Exited is raised only because EnableRaisingEvents is set, and it runs on a worker
         // thread.
-        flashProcess.Exited += (sender, args) => OnEspToolExited(flashProcess.ExitCode);
+        flashProcess.Exited += (sender, args) => OnEspToolExited?.Invoke(flashProcess.ExitCode);
 
-        OnEspToolOutput($"{flashProcess.StartInfo.FileName} {string.Join(" ", flashProcess.StartInfo.ArgumentList)}");
+        OnEspToolOutput?.Invoke($"{flashProcess.StartInfo.FileName} {string.Join(" ", flashProcess.StartInfo.ArgumentList)}");
 
         try {
             flashProcess.Start();
@@ -112,9 +111,9 @@ public sealed class Esp8266Tool : IDisposable {
             flashProcess.BeginOutputReadLine();
             flashProcess.BeginErrorReadLine();
         } catch (Exception ex) {
-            OnEspToolOutput(ex.Message);
+            OnEspToolOutput?.Invoke(ex.Message);
             // -1 stands for a failed start, so callers see the same exit path either way.
-            OnEspToolExited(-1);
+            OnEspToolExited?.Invoke(-1);
         }
     }
 

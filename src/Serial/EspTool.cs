@@ -78,9 +78,8 @@ public sealed class EspTool : IDisposable {
     private void Flash(object port, object binfile) {
         Port = (string)port;
 
-        // With no subscriber on OnEspToolOutput, this report throws.
         if (!ExecutableExists()) {
-            OnEspToolOutput("No such file");
+            OnEspToolOutput?.Invoke("No such file");
             return;
         }
 
@@ -96,12 +95,12 @@ public sealed class EspTool : IDisposable {
             EnableRaisingEvents = true
         };
 
-        flashProcess.OutputDataReceived += (sender, args) => OnEspToolOutput(args.Data);
-        flashProcess.ErrorDataReceived += (sender, args) => OnEspToolOutput(args.Data);
+        flashProcess.OutputDataReceived += (sender, args) => OnEspToolOutput?.Invoke(args.Data);
+        flashProcess.ErrorDataReceived += (sender, args) => OnEspToolOutput?.Invoke(args.Data);
         // Exited depends on EnableRaisingEvents and arrives on a worker thread.
-        flashProcess.Exited += (sender, args) => OnEspToolExited(flashProcess.ExitCode);
+        flashProcess.Exited += (sender, args) => OnEspToolExited?.Invoke(flashProcess.ExitCode);
 
-        OnEspToolOutput($"{flashProcess.StartInfo.FileName} {string.Join(" ", flashProcess.StartInfo.ArgumentList)}");
+        OnEspToolOutput?.Invoke($"{flashProcess.StartInfo.FileName} {string.Join(" ", flashProcess.StartInfo.ArgumentList)}");
 
         try {
             flashProcess.Start();
@@ -109,9 +108,9 @@ public sealed class EspTool : IDisposable {
             flashProcess.BeginOutputReadLine();
             flashProcess.BeginErrorReadLine();
         } catch (Exception ex) {
-            OnEspToolOutput(ex.Message);
+            OnEspToolOutput?.Invoke(ex.Message);
             // -1 marks a launch failure rather than an exit code from esptool.
-            OnEspToolExited(-1);
+            OnEspToolExited?.Invoke(-1);
         }
     }
 

@@ -46,7 +46,7 @@ namespace telmeren.Hardware.Tests
         [Fact]
         public void Esp32ToolFlashesBootloaderPartitionsAndProgram()
         {
-            var tool = new Esp32Tool(esptool) { bootLoader = Image("boot.bin", "B"), bootLoaderBin = Image("app0.bin", "A") };
+            var tool = new Esp32Tool(esptool) { bootLoader = Image("boot_app0.bin", "B"), bootLoaderBin = Image("bootloader.bin", "L") };
             tool.OnEspToolOutput += output.Enqueue;
             tool.OnEspToolExited += exits.Add;
             tool.FlashProgram("COM31", Image("program.bin", "P"), Image("partitions.bin", "T"));
@@ -56,7 +56,7 @@ namespace telmeren.Hardware.Tests
             Assert.Equal(4, output.Count(line => line != null && line.StartsWith("Wrote")));
             var flash = File.ReadAllBytes("COM31.flash");
             File.Delete("COM31.flash");
-            Assert.Equal(new[] { 'B', 'A', 'P', 'T' }, new[] { 0x1000, 0x8000, 0xe000, 0x10000 }.Select(a => (char)flash[a]));
+            Assert.Equal(new[] { 'L', 'T', 'B', 'P' }, new[] { 0x1000, 0x8000, 0xe000, 0x10000 }.Select(a => (char)flash[a]));
         }
 
         [Fact]
