@@ -76,8 +76,8 @@ namespace telmeren.Hardware.DAQ
 					// Port names are compared case-insensitively.
 					if( cp.ToUpper() == value.ToUpper() )
 					{
-						// Exists, check if there is really an Emant there
-						if( IsEmant( value ) )
+						// Exists: the port this Emant holds, or check if there is really an Emant there
+						if( ( isConnected() && m_CommPort.ToUpper() == value.ToUpper() ) || IsEmant( value ) )
 						{
 							// Emant exists, connect to it
 							disconnectFromEmant();
@@ -565,6 +565,9 @@ public static string[] ListAll()
 			// V gives log2(4) = 2 (G4). 0.5 V gives log2(5) ≈ 2.32, truncated to 2, so the
 			// selected range is never below InputLimit.
 			int pga = (int)(Math.Log( (Emant.c_Vdd/2)/InputLimit, 2) );
+			// Below 19.5 mV the largest gain, G128, is used.
+			if( pga > (int)PGA.G128 )
+				pga = (int)PGA.G128;
 			// Only the low three bits carry the gain. The upper bits of the gain byte are kept.
 			m_GainConfig &= 0xF8;
 			m_GainConfig = pga | m_GainConfig;

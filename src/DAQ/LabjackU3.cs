@@ -123,6 +123,7 @@ namespace telmeren.Hardware.DAQ
 			}
 			catch(LabJack.LabJackUD.LabJackUDException error)
 			{
+				m_isConnected = false;
 				if(error.LJUDError == LJUD.LJUDERROR.LABJACK_NOT_FOUND)
 				{
 					m_isConnected = false;
@@ -288,8 +289,8 @@ namespace telmeren.Hardware.DAQ
 				Connect();
 			}
 
-			// Only values above 5.0 are rejected, before any device call.
-			if( v > 5.0 )
+			// Values outside 0 to 5 V are rejected, before any device call.
+			if( v < 0.0 || v > 5.0 )
 				throw new OutputVoltageOverflowException("Output voltage must be between 0 and 5");
 
 			try
@@ -320,7 +321,7 @@ namespace telmeren.Hardware.DAQ
 				Connect();
 			}
 
-			if( ch > 20 )
+			if( ch > 19 )
 				throw new ChannelOutOfRangeException("You try to configure an out of range channel " + ch.ToString() + " only FIO0 to FIO7 and EIO0 to EIO7 and CIO0 to CIO3.");
 
 

@@ -100,7 +100,10 @@ namespace telmeren.Hardware.WeightScale {
         public int SerialNumber {
             get { return Daq.SerialNumber; }
             set {
+                // The previous device is released first, and the channel set up on the new one.
+                Daq?.Dispose();
                 SetDaq(new LabjackU3(value));
+                InitializeDAQ();
             }
         }
 

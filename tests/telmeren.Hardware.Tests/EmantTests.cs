@@ -44,6 +44,8 @@ namespace telmeren.Hardware.Tests
             Assert.Equal(2, module.Gain);
             Assert.False(module.Bipolar);
             Assert.Equal(0.3, emant.ReadAnalogDiff(Emant.AIN.AIN1, Emant.AIN.AIN3), 4);
+            emant.ConfigAnalog(0.005, Emant.POLARITY.Unipolar, 10);
+            Assert.Equal(7, module.Gain);
 
             emant.ConfigAnalog(2.5, Emant.POLARITY.Bipolar, 60);
             Assert.Equal(0, module.Gain);

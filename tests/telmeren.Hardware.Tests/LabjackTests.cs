@@ -100,6 +100,14 @@ namespace telmeren.Hardware.Tests
             scale.Channel = 3;
             Assert.Equal(-2.5, scale.GetWeight(2), 6);
             Assert.Equal("LabjackU3Scale, serial#: 320051234, Channel: 3", scale.ToString());
+
+            var second = SimulatedU3.Attach(320051235);
+            second.InputVoltages[3] = 0.1;
+            var first = scale.Daq;
+            scale.SerialNumber = 320051235;
+            Assert.Throws<Exception>(() => first.ReadAnalogInput(3));
+            Assert.Equal(-4, scale.GetWeight(2), 6);
+            second.Detach();
         }
 
         [Fact]
