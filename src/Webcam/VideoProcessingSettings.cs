@@ -123,8 +123,7 @@ namespace telmeren.Hardware.Webcam
             {
                 get
                 {
-                    // Also refreshes the cached flags, so a later PropertyMode write on this
-                    // instance sends the current value.
+                    // Also refreshes the cached flags.
                     this.webcam.GetVideoProperty(this.property, out this.value,out flags);
                     return this.value;
                 }
@@ -163,9 +162,9 @@ namespace telmeren.Hardware.Webcam
                 }
                 set
                 {
+                    // The camera's current value is sent back with the new mode.
+                    this.webcam.GetVideoProperty(this.property, out this.value, out this.flags);
                     this.flags = (VideoProcAmpFlags)value;
-                    // Sends the cached value. On a fresh instance that has not read Value or
-                    // PropertyMode, the cache is 0.
                     this.webcam.SetVideoProperty(this.property, this.value, this.flags);
                 }
             }

@@ -136,10 +136,13 @@ namespace telmeren.Hardware.Webcam
 
 		private void SetDevice(VideoCaptureDevice e)
 		{
-			// The handler is unhooked from the previous device before another is hooked, so one
-			// device's frames never arrive twice.
+			// The previous device is stopped and its handler unhooked before another is hooked, so
+			// one device's frames never arrive twice.
 			if (_device != null)
+			{
 				_device.NewFrame -= new NewFrameEventHandler(device_NewFrame);
+				_device.Stop();
+			}
 
 			if (e != null)
 			{
@@ -735,7 +738,7 @@ namespace telmeren.Hardware.Webcam
 		//Gets a list of all devices
 		public static Device[] ListDevices()
 		{
-			FilterInfoCollection VideoDevs = (new VideoSource()).VideoDevices;
+			FilterInfoCollection VideoDevs = new FilterInfoCollection(FilterCategory.VideoInputDevice);
 			List<Device> list = new List<Device>();
 			// Numbering here starts at 1, while DeviceNumber and the device menu start at 0. The
 			// first webcam is 1 here and 0 there.
@@ -754,7 +757,7 @@ namespace telmeren.Hardware.Webcam
 		/// </summary>
 		public static string[] ListDevicesPaths()
 		{
-			FilterInfoCollection VideoDevs = (new VideoSource()).VideoDevices;
+			FilterInfoCollection VideoDevs = new FilterInfoCollection(FilterCategory.VideoInputDevice);
 			string[] list = new string[VideoDevs.Count];
 			for (int i = 0; i < list.Length; i++)
 				list[i] = VideoDevs[i].Name + "|" + VideoDevs[i].MonikerString;

@@ -78,6 +78,7 @@ namespace telmeren.Hardware.Webcam
             str += $"Iris: {Iris.Value.ToString()} [{Iris.PropertyMode.ToString()}], ";
             str += $"Pan: {Pan.Value.ToString()} [{Pan.PropertyMode.ToString()}], ";
             str += $"Roll: {Roll.Value.ToString()} [{Roll.PropertyMode.ToString()}], ";
+            str += $"Tilt: {Tilt.Value.ToString()} [{Tilt.PropertyMode.ToString()}], ";
             str += $"Zoom: {Zoom.Value.ToString()} [{Zoom.PropertyMode.ToString()}]";
 
             return str;
@@ -92,8 +93,7 @@ namespace telmeren.Hardware.Webcam
 
             VideoCaptureDevice webcam;
             /// <summary>
-            /// Cached last value, reused when the mode setter writes; it holds the last value read
-            /// or set through this same instance.
+            /// Last value read or set through this same instance.
             /// </summary>
             int val;
             CameraControlFlags mode = CameraControlFlags.Auto;
@@ -151,9 +151,9 @@ namespace telmeren.Hardware.Webcam
                 }
                 set
                 {
+                    // The camera's current value is written back with the new mode.
+                    webcam.GetCameraProperty(prop, out val, out mode);
                     mode = (CameraControlFlags)value;
-                    // Writes the cached value with the new mode; on a fresh instance that value is
-                    // 0 unless Value was read or set first.
                     webcam.SetCameraProperty(prop, val, mode);
                 }
             }

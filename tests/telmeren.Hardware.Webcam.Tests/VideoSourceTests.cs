@@ -74,7 +74,10 @@ namespace telmeren.Hardware.Webcam.Tests
             source.Stop();
             Assert.False(source.Device.IsRunning);
 
+            source.Start();
+            var running = source.Device;
             Menu("Device")[0].PerformClick();
+            Assert.False(running.IsRunning);
             Assert.Null(source.Device);
             Assert.Equal("(NO INPUT)", Label);
             source.DevicePath = camera.MonikerString;
@@ -117,6 +120,8 @@ namespace telmeren.Hardware.Webcam.Tests
         public void CameraSettingsReachTheCamera()
         {
             source.DevicePath = camera.MonikerString;
+            source.CameraSettings.Exposure.PropertyMode = CameraSettings.Property.Mode.Manual;
+            Assert.Equal(-6, camera.CameraControl[CameraControlProperty.Exposure].Value);
             var settings = source.CameraSettings;
             settings.Exposure.Value = -3;
             Assert.Equal(-3, camera.CameraControl[CameraControlProperty.Exposure].Value);
@@ -135,6 +140,8 @@ namespace telmeren.Hardware.Webcam.Tests
         public void VideoProcessingSettingsReachTheCamera()
         {
             source.DevicePath = camera.MonikerString;
+            source.VideoProcessingSettings.Brightness.PropertyMode = VideoProcessingSettings.Property.Mode.Manual;
+            Assert.Equal(128, camera.ProcAmp[VideoProcAmpProperty.Brightness].Value);
             var settings = source.VideoProcessingSettings;
             settings.Brightness.Value = 200;
             Assert.Equal(200, camera.ProcAmp[VideoProcAmpProperty.Brightness].Value);
