@@ -13,10 +13,10 @@ namespace telmeren.Hardware.Tests
 {
     public class SerialTests
     {
-        /// <summary>Takes lines until one equals line; false when none comes within 5 s.</summary>
+        /// <summary>Takes lines until one equals line; false when it has not come within 10 s.</summary>
         private static bool WaitFor(BlockingCollection<string> lines, string line)
         {
-            while (lines.TryTake(out var next, 5000))
+            for (var clock = Stopwatch.StartNew(); clock.ElapsedMilliseconds < 10000 && lines.TryTake(out var next, 1000);)
                 if (next == line)
                     return true;
             return false;
