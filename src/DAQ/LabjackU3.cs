@@ -126,7 +126,6 @@ namespace telmeren.Hardware.DAQ
 				m_isConnected = false;
 				if(error.LJUDError == LJUD.LJUDERROR.LABJACK_NOT_FOUND)
 				{
-					m_isConnected = false;
 					throw new ConnectionException( "Failed to establish communication with Labjack " + m_SerialNumber.ToString() + " LJUD Error : " + error.LJUDError.ToString());
 				}
 				else
