@@ -11,7 +11,7 @@ namespace telmeren.Hardware.Serial
         public byte Port;
         public string Description;
 
-        public Device(byte port, System.String description)
+        public Device(byte port, string description)
         {
             Port = port;
             Description = description;
@@ -50,7 +50,7 @@ namespace telmeren.Hardware.Serial
                 {
                     // The port number is read from the description text itself, which Windows
                     // shows as a name followed by the port in brackets.
-                    currentDescription = (((System.Management.ManagementObject)manObj)["Description"] ?? string.Empty).ToString ().ToUpper ();
+                    currentDescription = (manObj["Description"] ?? string.Empty).ToString ().ToUpper ();
 
                     if (currentDescription.Contains ("ARDUINO") | currentDescription.Contains ("FTDI") | currentDescription.Contains ("CH340") | currentDescription.Contains ("MICRO"))
                     {
@@ -60,7 +60,7 @@ namespace telmeren.Hardware.Serial
                         {
                             // Attempt to get the device port, which seems nigh impossible to find in windows.
                             // So it is a string search on the name of the device.
-                            Port = (byte)byte.Parse (currentDescription.Substring (currentDescription.LastIndexOf ("COM") + 3).Trim (')'));
+                            Port = byte.Parse (currentDescription.Substring (currentDescription.LastIndexOf ("COM") + 3).Trim (')'));
                             // Drops the trailing bracketed port, so "USB SERIAL (COM12)" is stored
                             // as "USB SERIAL".
                             string name = currentDescription.Substring (0, currentDescription.LastIndexOf ('(')).Trim ();
@@ -97,17 +97,17 @@ namespace telmeren.Hardware.Serial
             {
                 foreach (System.Management.ManagementBaseObject manObj in mmSearch.Get())
                 {
-                    currentDescription = (((System.Management.ManagementObject)manObj)["Description"] ?? string.Empty).ToString ().ToUpper ();
+                    currentDescription = (manObj["Description"] ?? string.Empty).ToString ().ToUpper ();
 
                     // Only CP210x bridge chips are treated as ESP32 boards; the literal is
-                    // upper-cased to match the upper-cased description.
-                    if (currentDescription.Contains ("CP210X".ToUpper()))
+                    // upper case to match the upper-cased description.
+                    if (currentDescription.Contains ("CP210X"))
                     {
                         try
                         {
                             // Attempt to get the device port, which seems nigh impossible to find in windows.
                             // So it is a string search on the name of the device.
-                            Port = (byte)byte.Parse (currentDescription.Substring (currentDescription.LastIndexOf ("COM") + 3).Trim (')'));
+                            Port = byte.Parse (currentDescription.Substring (currentDescription.LastIndexOf ("COM") + 3).Trim (')'));
                             string name = currentDescription.Substring (0, currentDescription.LastIndexOf ('(')).Trim ();
                             if (!Devices.Contains (new Device (Port, currentDescription)))
                                 Devices.Add (new Device (Port, name));

@@ -31,13 +31,13 @@ public class Esp32(byte Port, int BaudRate = 115200) : SerialDevice(Port, BaudRa
                 if (!name.Contains("(COM")) continue;
                 // The port number is cut from the "(COMn)" suffix of the name, e.g. "SILICON LABS
                 // CP210X (COM7)" gives "7" and port 7.
-                var length = name.IndexOf("(COM");
-                var text = name[length..];
-                var index1 = text.IndexOf(")");
-                var str = text.Substring(4, index1 - 4);
+                var startIndex = name.IndexOf("(COM");
+                var comPart = name[startIndex..];
+                var endIndex = comPart.IndexOf(")");
+                var number = comPart.Substring(4, endIndex - 4);
                 // byte.Parse accepts only 0 to 255, so a port such as COM300 throws here, and that
                 // exception is not caught below.
-                var esp32 = new Esp32(byte.Parse(str)) { Description = description };
+                var esp32 = new Esp32(byte.Parse(number)) { Description = description };
 
                 // Contains uses the equality defined by SerialDevice, so whether duplicates are
                 // dropped depends on that definition.

@@ -28,11 +28,11 @@ public class Esp8266(byte Port, int BaudRate = 115200) : SerialDevice(Port, Baud
 
                 if (!name.Contains("(COM")) continue;
                 // "(COM12)" yields "12"; a port above 255 makes byte.Parse throw.
-                var length = name.IndexOf("(COM");
-                var text = name[length..];
-                var index1 = text.IndexOf(")");
-                var str = text.Substring(4, index1 - 4);
-                var esp8266 = new Esp8266(byte.Parse(str)) { Description = description };
+                var startIndex = name.IndexOf("(COM");
+                var comPart = name[startIndex..];
+                var endIndex = comPart.IndexOf(")");
+                var number = comPart.Substring(4, endIndex - 4);
+                var esp8266 = new Esp8266(byte.Parse(number)) { Description = description };
 
                 // Duplicates are judged by SerialDevice equality.
                 if (!ret.Contains(esp8266)) ret.Add(esp8266);

@@ -32,11 +32,11 @@ public class OlimexEsp32Gateway(byte Port, int BaudRate = 115200) : SerialDevice
 
                 if (!name.Contains("(COM")) continue;
                 // "USB-SERIAL CH340 (COM5)" gives port 5; byte.Parse throws above 255.
-                var length = name.IndexOf("(COM");
-                var text = name[length..];
-                var index1 = text.IndexOf(")");
-                var str = text.Substring(4, index1 - 4);
-                var esp32 = new OlimexEsp32Gateway(byte.Parse(str)) { Description = description };
+                var startIndex = name.IndexOf("(COM");
+                var comPart = name[startIndex..];
+                var endIndex = comPart.IndexOf(")");
+                var number = comPart.Substring(4, endIndex - 4);
+                var esp32 = new OlimexEsp32Gateway(byte.Parse(number)) { Description = description };
 
                 // Duplicates are filtered by SerialDevice equality.
                 if (!ret.Contains(esp32)) ret.Add(esp32);

@@ -103,9 +103,9 @@ namespace telmeren.Hardware.Serial
                                 string[] components = dID.Split('+');
 
                                 string id = components[components.Length - 1];
-                                int ndx4 = id.IndexOf('\\');
-                                if (ndx4 > 0)
-                                    id = id.Substring(0, ndx4);
+                                int backslash = id.IndexOf('\\');
+                                if (backslash > 0)
+                                    id = id.Substring(0, backslash);
 
                                 // d is already in the list, so setting the ID here updates that
                                 // entry.
