@@ -278,8 +278,7 @@ namespace telmeren.Hardware.Serial
 
         private void ReceiveThread()
         {
-            CancellationToken cToken = _cancellation.Token;
-            ReceiveThread(cToken);
+            ReceiveThread(_cancellation.Token);
         }
         /// <summary>
         /// Each line is a message; ReadLine blocks until a newline or the port's read timeout.
@@ -341,8 +340,7 @@ namespace telmeren.Hardware.Serial
 
         private void SendThread()
         {
-            CancellationToken cToken = _cancellation.Token;
-            SendThread(cToken);
+            SendThread(_cancellation.Token);
         }
         /// <summary>
         /// Stops with the receive loop too, since it tests ReceiveThreadActive rather than its own
