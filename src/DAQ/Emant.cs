@@ -522,8 +522,7 @@ public Emant( System.ComponentModel.IContainer container) : this()
 				// Scales the 24-bit count to volts. Full scale is 1.25 V times (1 + (int)m_VREF),
 				// which is 2.5 V for V2_5 and 1.25 V for V1_25. With V2_5, G1 and unipolar, a
 				// count of 0x800000 (8388608) gives about 1.25 V.
-				double dVal = ((double)value)*1.25*(1.0+(int)m_VREF)/16777215;
-				return dVal;
+				return value*1.25*(1.0+(int)m_VREF)/16777215;
 			}
 
 			value = 0;
@@ -626,8 +625,7 @@ public static string[] ListAll()
 		/// <returns></returns>
 		public double ReadAnalogDiff( AIN ch1, AIN ch2 )
 		{
-			int ret;
-			return readADC( ch1, ch2, out ret );
+			return readADC( ch1, ch2, out _ );
 		}
 		#endregion
 		

@@ -18,9 +18,9 @@ namespace telmeren.Hardware.DAQ
 			// throws ConnectionException from Connect.
 			try
 			{
-				int[] Names = ListAll();
-				if( Names.Length > 0)
-					SerialNumber = Names[0];
+				int[] serialNumbers = ListAll();
+				if( serialNumbers.Length > 0)
+					SerialNumber = serialNumbers[0];
 			}
 			catch{}
 
@@ -210,8 +210,7 @@ namespace telmeren.Hardware.DAQ
 			}
 			catch( LabJack.LabJackUD.LabJackUDException ex)
 			{
-				LJUD.LJUDERROR err = ex.LJUDError;
-				switch( err )
+				switch( ex.LJUDError )
 				{
 					case LJUD.LJUDERROR.AD_PIN_CONFIGURATION_ERROR:
 						// A channel not set as analog is switched to analog and read again.
@@ -330,8 +329,7 @@ namespace telmeren.Hardware.DAQ
 			}
 			catch(LabJack.LabJackUD.LabJackUDException ex)
 			{
-				LJUD.LJUDERROR err = ex.LJUDError;
-				switch( err )
+				switch( ex.LJUDError )
 				{
 					case LJUD.LJUDERROR.INVALID_HANDLE:
 					case LJUD.LJUDERROR.LABJACK_NOT_FOUND:
@@ -406,8 +404,7 @@ namespace telmeren.Hardware.DAQ
 			}
 			catch(LabJack.LabJackUD.LabJackUDException ex)
 			{
-				LJUD.LJUDERROR err = ex.LJUDError;
-				switch ( err )
+				switch ( ex.LJUDError )
 				{
 					case LJUD.LJUDERROR.BAD_ANALOG_CHANNEL_CONFIG:
 						throw new ConfiguringException("Failed to configure channel " + ch.ToString());
@@ -470,16 +467,12 @@ namespace telmeren.Hardware.DAQ
 				// FormatException before anything is sent, and the catch below does not handle it.
 				LJUD.ePut(m_Handle,LJUD.IO.PUT_ANALOG_ENABLE_PORT,0,Convert.ToInt32(ch,2),16);
 
-				// First convert string to ascii
-				char[] chars = ch.ToCharArray();
-
 				for( int i = 0; i < 16; i++ )
-					m_PortTypes[15-i] = (chars[i]=='0'?PortType.Digital:PortType.Analog);
+					m_PortTypes[15-i] = (ch[i]=='0'?PortType.Digital:PortType.Analog);
 			}
 			catch( LabJack.LabJackUD.LabJackUDException ex)
 			{
-				LJUD.LJUDERROR err = ex.LJUDError;
-				switch( err)
+				switch( ex.LJUDError)
 				{
 					case LJUD.LJUDERROR.BAD_ANALOG_CHANNEL_CONFIG:
 					case LJUD.LJUDERROR.BAD_ANALOG_CHANNEL_CONFIG2:
