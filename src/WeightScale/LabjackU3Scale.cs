@@ -142,17 +142,13 @@ namespace telmeren.Hardware.WeightScale {
 
 
         public override double GetVoltage() {
-            double voltage;
             // Skips the initialization check that the sampled overload makes.
-            voltage = Daq.ReadAnalogInput(_channel);
-            return voltage;
+            return Daq.ReadAnalogInput(_channel);
         }
 
 
 
         public override double GetVoltage(int samples) {
-            double voltage;
-
             try {
 
                 // Retries configuration, but the reads below run even if it fails again.
@@ -160,14 +156,13 @@ namespace telmeren.Hardware.WeightScale {
                     this.InitializeDAQ();
                 }
 
-                double a = 0;
+                double sum = 0;
                 for (int i = 0; i < samples; ++i) {
-                    voltage = Daq.ReadAnalogInput(_channel);
-                    a += voltage;
+                    sum += Daq.ReadAnalogInput(_channel);
                 }
 
                 // Plain mean of the reads. With 0 samples this is 0/0 and returns NaN.
-                return a / samples;
+                return sum / samples;
 
             } catch (Exception) {
                 throw;
