@@ -30,8 +30,8 @@ namespace telmeren.Hardware.Webcam.Forms
 
             // The buttons share one row 10 px below gbAmp, and the form keeps 30 px below them, so
             // a device with fewer properties gives a shorter dialog.
-            btnDefaults.Top = btnCancel.Top = btnOk.Top = gbAmp.Top + gbAmp.Height + 10;
-            Height = btnCancel.Top + btnCancel.Height + 30;
+            btnDefaults.Top = btnOk.Top = btnCancel.Top = gbAmp.Top + gbAmp.Height + 10;
+            Height = btnOk.Top + btnOk.Height + 30;
         }
 
         private void btnDefaults_Press(object sender, System.EventArgs e)
@@ -234,8 +234,8 @@ namespace telmeren.Hardware.Webcam.Forms
             this.lblAmpValue = new System.Windows.Forms.Label();
             this.lblAmpProperty = new System.Windows.Forms.Label();
             this.btnDefaults = new System.Windows.Forms.Button();
-            this.btnCancel = new System.Windows.Forms.Button();
             this.btnOk = new System.Windows.Forms.Button();
+            this.btnCancel = new System.Windows.Forms.Button();
             this.gbCam.SuspendLayout();
             this.gbAmp.SuspendLayout();
             this.SuspendLayout();
@@ -312,32 +312,32 @@ namespace telmeren.Hardware.Webcam.Forms
             this.btnDefaults.UseVisualStyleBackColor = true;
             this.btnDefaults.Click += new System.EventHandler(this.btnDefaults_Press);
             // 
-            // btnCancel
-            // 
-            this.btnCancel.DialogResult = System.Windows.Forms.DialogResult.OK;
-            this.btnCancel.Location = new System.Drawing.Point(424, 102);
-            this.btnCancel.Name = "btnCancel";
-            this.btnCancel.Size = new System.Drawing.Size(68, 23);
-            this.btnCancel.TabIndex = 1;
-            this.btnCancel.Text = "OK";
-            this.btnCancel.UseVisualStyleBackColor = true;
-            // 
             // btnOk
             // 
-            this.btnOk.DialogResult = System.Windows.Forms.DialogResult.Cancel;
-            this.btnOk.Location = new System.Drawing.Point(350, 102);
+            this.btnOk.DialogResult = System.Windows.Forms.DialogResult.OK;
+            this.btnOk.Location = new System.Drawing.Point(424, 102);
             this.btnOk.Name = "btnOk";
             this.btnOk.Size = new System.Drawing.Size(68, 23);
             this.btnOk.TabIndex = 1;
-            this.btnOk.Text = "Cancel";
+            this.btnOk.Text = "OK";
             this.btnOk.UseVisualStyleBackColor = true;
+            // 
+            // btnCancel
+            // 
+            this.btnCancel.DialogResult = System.Windows.Forms.DialogResult.Cancel;
+            this.btnCancel.Location = new System.Drawing.Point(350, 102);
+            this.btnCancel.Name = "btnCancel";
+            this.btnCancel.Size = new System.Drawing.Size(68, 23);
+            this.btnCancel.TabIndex = 1;
+            this.btnCancel.Text = "Cancel";
+            this.btnCancel.UseVisualStyleBackColor = true;
             // 
             // DeviceProperties
             // 
             this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.None;
             this.ClientSize = new System.Drawing.Size(504, 132);
-            this.Controls.Add(this.btnOk);
             this.Controls.Add(this.btnCancel);
+            this.Controls.Add(this.btnOk);
             this.Controls.Add(this.btnDefaults);
             this.Controls.Add(this.gbAmp);
             this.Controls.Add(this.gbCam);
@@ -365,7 +365,7 @@ namespace telmeren.Hardware.Webcam.Forms
         private Label lblAmpValue;
         private Label lblAmpProperty;
         private Button btnDefaults;
-        private Button btnCancel;
         private Button btnOk;
+        private Button btnCancel;
     }
 }
