@@ -62,7 +62,7 @@ namespace telmeren.Hardware.Webcam
 			Running,
 		}
 
-		Bitmap _imageit = null;
+		Bitmap _frame = null;
 
 
 		Bitmap _image = null;
@@ -85,7 +85,7 @@ namespace telmeren.Hardware.Webcam
 		private System.Windows.Forms.ToolStripMenuItem MenuShowProperties;
 		private System.Windows.Forms.ToolStripMenuItem ViewMenu_Preview;
 		private System.Windows.Forms.PictureBox MenuIcon;
-		private System.Windows.Forms.Label label2;
+		private System.Windows.Forms.Label StatusLabel;
 		private System.Windows.Forms.Panel LabelPanel;
 		private System.Windows.Forms.Timer timer1;
 		private System.Windows.Forms.ToolStripMenuItem Flip_Menu;
@@ -647,9 +647,9 @@ namespace telmeren.Hardware.Webcam
 		{
 			// Example: Rotate90FlipX becomes "ROTATE 90" and "FLIPX" on two lines.
 			if (Device != null && Device.Source != "(none)")
-				label2.Text = DeviceName.ToUpper() + "\r\nDevice " + DeviceNumber.ToString() + "\r\n" + FrameSize.ToString().ToUpper() + "\r\n" + Enum.GetName(typeof(RotateFlipType), _rotateFlip).ToString().ToUpper().Replace("FLIP", "\r\nFLIP").Replace("ROTATE", "ROTATE ");
+				StatusLabel.Text = DeviceName.ToUpper() + "\r\nDevice " + DeviceNumber.ToString() + "\r\n" + FrameSize.ToString().ToUpper() + "\r\n" + Enum.GetName(typeof(RotateFlipType), _rotateFlip).ToUpper().Replace("FLIP", "\r\nFLIP").Replace("ROTATE", "ROTATE ");
 			else
-				label2.Text = "(NO INPUT)";
+				StatusLabel.Text = "(NO INPUT)";
 			ContextMenuUpdate();
 		}
 		#endregion
@@ -662,15 +662,15 @@ namespace telmeren.Hardware.Webcam
 
 			lock (_locker)
 			{
-				if (_imageit == null) return;
-				e.Graphics.DrawImage(_imageit, this.ClientRectangle); // Just draws the image from the webcam
+				if (_frame == null) return;
+				e.Graphics.DrawImage(_frame, this.ClientRectangle); // Just draws the image from the webcam
 			}
 		}
 		#endregion
 		#region Control and Camera Functionality
 
 		/// <summary>
-		/// Guards _imageit and _image between the capture thread and the UI thread.
+		/// Guards _frame and _image between the capture thread and the UI thread.
 		/// </summary>
 		object _locker = new object();
 
@@ -688,24 +688,24 @@ namespace telmeren.Hardware.Webcam
 			{
 				// The frame belongs to the video source, so a clone is kept and rotated. The
 				// device's own frame is never changed.
-				Bitmap nimage = (Bitmap)e.Frame.Clone();
-				nimage.RotateFlip(RotateFlip);
+				Bitmap newFrame = (Bitmap)e.Frame.Clone();
+				newFrame.RotateFlip(RotateFlip);
 				// The old bitmap is disposed under the same lock OnPaint draws under, so a paint
 				// never uses a disposed bitmap.
-				if (_imageit != null)
+				if (_frame != null)
 				{
-					_imageit.Dispose(); // removing from memory
-					_imageit = null;
+					_frame.Dispose(); // removing from memory
+					_frame = null;
 				}
-				_imageit = nimage;
+				_frame = newFrame;
 
 				logger.Trace(this.Name + " Capturing new frame: " + _captureNewFrame);
 				if (_captureNewFrame)
 				{
 					logger.Trace("Capture New Frame!");
 					// _image gets its own clone so it survives when the next frame disposes
-					// _imageit.
-					_image = (Bitmap)nimage.Clone();
+					// _frame.
+					_image = (Bitmap)newFrame.Clone();
 					_captureNewFrame = false; // Clean the flag
 				}
 
@@ -825,7 +825,7 @@ namespace telmeren.Hardware.Webcam
 			{
 				// The caller gets its own clone, taken under the lock, which no later frame can
 				// dispose.
-				currentFrame = (Bitmap)_imageit.Clone();
+				currentFrame = (Bitmap)_frame.Clone();
 			}
 
 			// The stopped state is restored only if this call started the camera.
@@ -854,35 +854,35 @@ namespace telmeren.Hardware.Webcam
 			// items remain.
 			if (VideoDevices.Count > 0) // only build the device and resolution menus when webcams are attached
 			{
-				System.Windows.Forms.ToolStripMenuItem tag_temp;
+				System.Windows.Forms.ToolStripMenuItem device_menu;
 
 				// Create a menu for each found device
-				tag_temp = new System.Windows.Forms.ToolStripMenuItem("(none)");
+				device_menu = new System.Windows.Forms.ToolStripMenuItem("(none)");
 				// The "(none)" item is recognised by its Text in device_Menu_Click, not by this
 				// Name.
-				tag_temp.Name = "-1c";
+				device_menu.Name = "-1c";
 				if (Device == null)
-					tag_temp.Checked = true;
+					device_menu.Checked = true;
 				else
-					tag_temp.Checked = false;
+					device_menu.Checked = false;
 
-				tag_temp.Click += new System.EventHandler(this.device_Menu_Click);
-				this.Device_Menu.DropDown.Items.Add(tag_temp);
+				device_menu.Click += new System.EventHandler(this.device_Menu_Click);
+				this.Device_Menu.DropDown.Items.Add(device_menu);
 
 				for (int i = 0; i < VideoDevices.Count; i++)
 				{
-					tag_temp = new System.Windows.Forms.ToolStripMenuItem(i.ToString() + ": " + VideoDevices[i].Name);
-					tag_temp.Name = "t_tempdevice" + i.ToString();
+					device_menu = new System.Windows.Forms.ToolStripMenuItem(i.ToString() + ": " + VideoDevices[i].Name);
+					device_menu.Name = "t_tempdevice" + i.ToString();
 					// The moniker in Tag is what device_Menu_Click opens.
-					tag_temp.Tag = VideoDevices[i].MonikerString;
+					device_menu.Tag = VideoDevices[i].MonikerString;
 
 					if (Device != null && VideoDevices[i].MonikerString == Device.Source)
-						tag_temp.Checked = true;
+						device_menu.Checked = true;
 					else
-						tag_temp.Checked = false;
+						device_menu.Checked = false;
 
-					tag_temp.Click += new System.EventHandler(this.device_Menu_Click);
-					this.Device_Menu.DropDown.Items.Add(tag_temp);
+					device_menu.Click += new System.EventHandler(this.device_Menu_Click);
+					this.Device_Menu.DropDown.Items.Add(device_menu);
 				}
 
 				// Create a menu for each of the frame sizes
@@ -1020,7 +1020,7 @@ namespace telmeren.Hardware.Webcam
 			this.MenuShowProperties = new System.Windows.Forms.ToolStripMenuItem();
 			this.ViewMenu_Preview = new System.Windows.Forms.ToolStripMenuItem();
 			this.MenuStart = new System.Windows.Forms.ToolStripMenuItem();
-			this.label2 = new System.Windows.Forms.Label();
+			this.StatusLabel = new System.Windows.Forms.Label();
 			this.LabelPanel = new System.Windows.Forms.Panel();
 			this.MenuIcon = new System.Windows.Forms.PictureBox();
 			this.timer1 = new System.Windows.Forms.Timer(this.components);
@@ -1131,23 +1131,23 @@ namespace telmeren.Hardware.Webcam
 			this.MenuStart.Text = "Continue";
 			this.MenuStart.Click += new System.EventHandler(this.MenuStart_Click);
 			// 
-			// label2
+			// StatusLabel
 			// 
-			this.label2.AutoSize = true;
-			this.label2.BackColor = System.Drawing.Color.Transparent;
-			this.label2.Font = new System.Drawing.Font("Microsoft Sans Serif", 6.75F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((byte)(0)));
-			this.label2.Location = new System.Drawing.Point(37, 3);
-			this.label2.Name = "label2";
-			this.label2.Size = new System.Drawing.Size(72, 24);
-			this.label2.TabIndex = 2;
-			this.label2.Text = "label2";
+			this.StatusLabel.AutoSize = true;
+			this.StatusLabel.BackColor = System.Drawing.Color.Transparent;
+			this.StatusLabel.Font = new System.Drawing.Font("Microsoft Sans Serif", 6.75F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((byte)(0)));
+			this.StatusLabel.Location = new System.Drawing.Point(37, 3);
+			this.StatusLabel.Name = "StatusLabel";
+			this.StatusLabel.Size = new System.Drawing.Size(72, 24);
+			this.StatusLabel.TabIndex = 2;
+			this.StatusLabel.Text = "label2";
 			// 
 			// LabelPanel
 			// 
 			this.LabelPanel.AutoSize = true;
 			this.LabelPanel.BackColor = System.Drawing.Color.FromArgb(((int)(((byte)(224)))), ((int)(((byte)(224)))), ((int)(((byte)(224)))));
 			this.LabelPanel.Controls.Add(this.MenuIcon);
-			this.LabelPanel.Controls.Add(this.label2);
+			this.LabelPanel.Controls.Add(this.StatusLabel);
 			this.LabelPanel.Location = new System.Drawing.Point(3, 3);
 			this.LabelPanel.Name = "LabelPanel";
 			this.LabelPanel.Size = new System.Drawing.Size(141, 38);

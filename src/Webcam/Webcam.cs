@@ -72,8 +72,7 @@ namespace telmeren.Hardware.Webcam
 
         public override string ToString()
         {
-            string str = string.Empty;
-            str = $"Exposure: {Exposure.Value.ToString()} [{Exposure.PropertyMode.ToString()}], ";
+            string str = $"Exposure: {Exposure.Value.ToString()} [{Exposure.PropertyMode.ToString()}], ";
             str += $"Focus: {Focus.Value.ToString()} [{Focus.PropertyMode.ToString()}], ";
             str += $"Iris: {Iris.Value.ToString()} [{Iris.PropertyMode.ToString()}], ";
             str += $"Pan: {Pan.Value.ToString()} [{Pan.PropertyMode.ToString()}], ";
@@ -180,8 +179,8 @@ namespace telmeren.Hardware.Webcam
             public enum Mode
             {
                 None = 0,
-                Auto = 1,
-                Manual = 2,
+                Auto = (int)CameraControlFlags.Auto,
+                Manual = (int)CameraControlFlags.Manual,
             }
         }
     }
