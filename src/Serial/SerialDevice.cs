@@ -140,6 +140,8 @@ namespace telmeren.Hardware.Serial
             // to COM0..COM255.
             serialPort = new NewSerialPort($"COM{Port}");
             serialPort.BaudRate = _baudrate;
+            // ReadLine then times out each second, so the receive loop sees a cancel on a quiet port.
+            serialPort.ReadTimeout = 1000;
         }
 
         protected NewSerialPort serialPort;
@@ -194,6 +196,10 @@ namespace telmeren.Hardware.Serial
             if (WriteThread != null)
                 if (WriteThread.IsAlive && ReceiveThreadActive)
                     _cancellation.Cancel();
+
+            // The old loops end within a read timeout or a pause; waiting for them leaves one reader on the port.
+            ReadThread?.Join(3000);
+            WriteThread?.Join(3000);
 
             // SET UP COMM THREADS
 
