@@ -93,9 +93,9 @@ public sealed class Esp32Tool : IDisposable {
     /// <summary>
     ///     Starts the esptool process that writes the images to flash
     /// </summary>
-    private void Flash(object port, object binfile, object binPartitionFile) {
+    private void Flash(string port, string binfile, string binPartitionFile) {
         // The port is stored in the Port property so that later reads show the last port used.
-        Port = (string)port;
+        Port = port;
 
         if (!ExecutableExists()) {
             OnEspToolOutput?.Invoke("No such file");

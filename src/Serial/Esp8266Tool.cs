@@ -75,8 +75,8 @@ public sealed class Esp8266Tool : IDisposable {
     /// <summary>
     ///     Starts the esptool process that writes the image to flash
     /// </summary>
-    private void Flash(object port, object binfile) {
-        Port = (string)port;
+    private void Flash(string port, string binfile) {
+        Port = port;
 
         if (!ExecutableExists()) {
             OnEspToolOutput?.Invoke("No such file");
